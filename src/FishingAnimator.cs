@@ -117,7 +117,7 @@ namespace IxleLio
 
         /// <summary>Starts a clip previously stored in a bundle. Only takes effect on the
         /// local player; remote clients pick it up from ZDO serialization.</summary>
-        public float Play(string clipName, bool loop = false, float fade = 0.2f, float fallbackLength = 1f)
+        public float Play(string clipName, bool repeat = false, float fade = 0.2f, float clipMaxSeconds = 1f)
         {
             if (!IsLocal)
             {
@@ -132,13 +132,13 @@ namespace IxleLio
                 z.Set(ZClip, clipName ?? string.Empty);
                 z.Set(ZSeq, _seq);
                 z.Set(ZStart, (long)(now * 1000d));
-                z.Set(ZLoop, loop);
+                z.Set(ZLoop, repeat);
             }
 
             _seenSeq = _seq; // the local copy gets its own copy of the ZDO back; don't replay
             SetPaused(false);
-            Apply(clipName, loop, now, fade);
-            return ModAssets.ClipLength(clipName, fallbackLength);
+            Apply(clipName, repeat, now, fade);
+            return ModAssets.ClipLength(clipName, clipMaxSeconds);
         }
 
         public void Stop(float fade = 0.3f)

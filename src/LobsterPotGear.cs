@@ -52,7 +52,7 @@ namespace IxleLio
             base.Awake();
             if (!enabled) return;
             _buoy = new BuoyVisual(transform, "buoy");
-            _catch = new CatchDisplay(transform, count: 6, radius: LocalBounds.extents.x * 0.5f, baseY: LocalBounds.min.y + 0.08f);
+            _catch = new CatchDisplay(transform, max: 6, radius: LocalBounds.extents.x * 0.5f, height: LocalBounds.min.y + 0.08f);
         }
 
         protected override void AppendHoverText(StringBuilder sb)
@@ -321,7 +321,7 @@ namespace IxleLio
 
                 // Free the hands, then the haul taps.
                 stowedHook = Util.FreeHands(player);
-                yield return HaulLoop.Run(player, fa, "Hauling the pot", Plugin.PotHaulTaps.Value, clipSeconds: 0f,
+                yield return HaulLoop.Run(player, fa, "Hauling the pot", Plugin.PotHaulTaps.Value, startProgress: 0f,
                     "HaulPot_Intro", "HaulPot_Loop",
                     progress =>
                     {

@@ -103,7 +103,7 @@ namespace IxleLio
             Log.LogInfo($"{Name} {Version} loaded ({ModAssets.Summary()}).");
         }
 
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(Guid);
 
         internal static void Debug(string msg)
         {
