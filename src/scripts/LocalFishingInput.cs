@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace IxleLio
@@ -117,6 +118,17 @@ namespace IxleLio
                 if (Util.ItemPrefabName(item) != "MF_BoatHook") continue;
                 BoatHookGear.TryLayDown(_player, item);
                 return;
+            }
+        }
+
+        // Every player gets the animator (other clients' copies replay its clips); the input acts for the local one only.
+        [HarmonyPatch(typeof(Player), "Awake")]
+        private static class PlayerAwake
+        {
+            private static void Postfix(Player __instance)
+            {
+                __instance.gameObject.AddComponent<FishingAnimator>();
+                __instance.gameObject.AddComponent<LocalFishingInput>();
             }
         }
     }

@@ -324,6 +324,7 @@ public class Player : Humanoid
     private Vector3 m_dodgeDir;
     private float m_useHoldTime;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Awake()
     {
         base.Awake();
@@ -352,6 +353,9 @@ public class Player : Humanoid
     }
 
     public override bool IsPlayer() => true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override float GetRunSpeedFactor() => 1f;
     public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("playerID", 0L) : 0L;
     public string GetPlayerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("playerName", "") : "";
     public GameObject GetHoverObject() => m_hovering;
@@ -375,6 +379,7 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_run = run;
+        if (movedir.sqrMagnitude > 0.01f) SetLookDir(movedir);
         if (jump && m_verticalSpeed == 0f && OnGround()) m_verticalSpeed = m_jumpForce;
         if (dodge && m_dodgeTimer <= 0f && OnGround())
         {
@@ -395,6 +400,7 @@ public class Player : Humanoid
         else m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
         if (this != m_localPlayer || IsDead()) return;
 
+        if (TakeInput()) ReadControls();
         UpdateMovement(dt);
         UpdateHover();
         if (!TakeInput()) return;
@@ -414,6 +420,21 @@ public class Player : Humanoid
                 var item = m_inventory.GetItemAt(i - 1, 0);
                 if (item != null) UseItem(m_inventory, item, false);
             }
+    }
+
+    /// <summary>As the game's player controller: the held buttons become this frame's controls, relative to the camera.</summary>
+    private void ReadControls()
+    {
+        var cam = GameCamera.instance != null ? GameCamera.instance.transform : transform;
+        var forward = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized;
+        var right = Vector3.Cross(Vector3.up, forward);
+        var move = Vector3.zero;
+        if (ZInput.GetButton("Forward")) move += forward;
+        if (ZInput.GetButton("Backward")) move -= forward;
+        if (ZInput.GetButton("Right")) move += right;
+        if (ZInput.GetButton("Left")) move -= right;
+        SetControls(move, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), false, false, ZInput.GetButtonDown("Block"),
+            ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"), false, ZInput.GetButton("Run"), false, ZInput.GetButtonDown("Dodge"));
     }
 
     private void Interact(GameObject go, bool hold, bool alt)

@@ -23,7 +23,7 @@ namespace IxleLio
         private static readonly Dictionary<string, GameObject> VanillaCache =
             new Dictionary<string, GameObject>();
 
-        private static readonly AccessTools.FieldRef<Character, Quaternion> LookYawRef =
+        internal static readonly AccessTools.FieldRef<Character, Quaternion> LookYawRef =
             AccessTools.FieldRefAccess<Character, Quaternion>("m_lookYaw");
 
         private static readonly AccessTools.FieldRef<Character, Animator> AnimatorRef =
