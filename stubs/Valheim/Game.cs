@@ -35,7 +35,7 @@ public class Game : MonoBehaviour
         Terrain("shallows", new Vector3(21f, 17f, 0f), new Vector3(18f, 20f, 1000f));
         Terrain("seabed", new Vector3(515f, 0f, 0f), new Vector3(970f, 20f, 1000f));
         Instantiate(Get("Karve"), new Vector3(100f, 30f, 0f), Quaternion.identity);
-        Instantiate(Get("Cart"), new Vector3(-5f, 34f, 5f), Quaternion.identity);
+        Instantiate(Get("Cart"), new Vector3(-5f, 34.5f, 5f), Quaternion.identity);
 
         var spawns = new GameObject("_Spawns");
         spawns.SetActive(false);

@@ -35,6 +35,26 @@ namespace CoastalFishing.Tests
             for (float t = 0f; t < seconds; t += 1f / 30f) Scene.RunFrame(1f / 30f);
         }
 
+        /// <summary>Points the camera from the player's eyes at a point.</summary>
+        protected static void Aim(Player p, Vector3 target)
+        {
+            var eye = p.transform.position + Vector3.up * 1.6f;
+            GameCamera.instance.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(target - eye));
+        }
+
+        /// <summary>Presses the buttons together for one frame, then releases them.</summary>
+        protected static void Press(params string[] buttons)
+        {
+            foreach (var b in buttons) ZInput.SetButton(b, true);
+            Scene.RunFrame(1f / 30f);
+            foreach (var b in buttons) ZInput.SetButton(b, false);
+        }
+
+        protected static Ship Karve => Object.FindAnyObjectByType<Ship>();
+
+        /// <summary>The local player on the Karve's deck, 2 m aft of its middle, facing its bow.</summary>
+        protected static Player OnKarve() => Game.SpawnPlayer(Karve.transform.TransformPoint(new Vector3(0f, 0.6f, -2f)));
+
         protected static int LogIndex(string text) => ManualLogSource.Lines.FindIndex(l => l.Contains(text));
 
         protected static string[] Messages => MessageHud.instance.m_shown.Select(m => m.text).ToArray();
