@@ -310,7 +310,7 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new();
-    public float m_maxInteractDistance = 2f;
+    public float m_maxInteractDistance = 3f;
     public float m_maxStamina = 50f;
     public float m_staminaRegen = 6f;
     public float m_jumpForce = 8f;

@@ -29,10 +29,12 @@ public class Game : MonoBehaviour
         main.SetActive(true);
         new GameObject("GameCamera").AddComponent<GameCamera>().transform.position = new Vector3(0f, 40f, 0f);
 
-        // The coast: land (Meadows) west of x = 0, a beach to x = 12, shallows to x = 30, then the sea 20 m deep.
+        // The coast: land (Meadows) west of x = 0, a beach to x = 12, shallows 3 m deep to x = 20, a shelf 5 m deep to
+        // x = 30, then the sea 20 m deep.
         Terrain("land", new Vector3(-250f, 24f, 0f), new Vector3(500f, 20f, 1000f));
         Terrain("beach", new Vector3(6f, 21f, 0f), new Vector3(12f, 20f, 1000f));
-        Terrain("shallows", new Vector3(21f, 17f, 0f), new Vector3(18f, 20f, 1000f));
+        Terrain("shallows", new Vector3(16f, 17f, 0f), new Vector3(8f, 20f, 1000f));
+        Terrain("shelf", new Vector3(25f, 15f, 0f), new Vector3(10f, 20f, 1000f));
         Terrain("seabed", new Vector3(515f, 0f, 0f), new Vector3(970f, 20f, 1000f));
         Instantiate(Get("Karve"), new Vector3(100f, 30f, 0f), Quaternion.identity);
         Instantiate(Get("Cart"), new Vector3(-5f, 34.5f, 5f), Quaternion.identity);
