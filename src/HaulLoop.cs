@@ -37,7 +37,7 @@ internal static class HaulLoop
                     {
                         player.UseStamina(needed);
                         lastTap = Time.time;
-                        progress = Mathf.Min(1f, progress + perTap);
+                        progress = progress + perTap > 0.9999f ? 1f : progress + perTap;
                         onProgress?.Invoke(progress);
                     }
                 }
