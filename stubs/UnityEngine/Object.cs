@@ -245,7 +245,7 @@ namespace UnityEngine
                     return list;
                 default:
                     var t = v.GetType();
-                    if (t.IsClass && t.IsSerializable && !t.IsArray && !typeof(Delegate).IsAssignableFrom(t))
+                    if (t.IsClass && Serializable(t) && !t.IsArray && !typeof(Delegate).IsAssignableFrom(t))
                     {
                         if (map.TryGetValue(v, out var done)) return done;
                         var n = Activator.CreateInstance(t, true);
@@ -257,6 +257,7 @@ namespace UnityEngine
             }
         }
 
-        private static bool IsCopied(Type t) => typeof(Object).IsAssignableFrom(t) || (t.IsClass && t.IsSerializable && t != typeof(string));
+        private static bool Serializable(Type t) => (t.Attributes & TypeAttributes.Serializable) != 0;
+        private static bool IsCopied(Type t) => typeof(Object).IsAssignableFrom(t) || (t.IsClass && Serializable(t) && t != typeof(string));
     }
 }
