@@ -10,15 +10,17 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        private readonly Dictionary<HumanBodyBones, Transform> _bones = new();
+        [System.Serializable]
+        private class Bone { public HumanBodyBones bone; public Transform transform; }
+        [SerializeField] private List<Bone> m_bones = new();
         private readonly Dictionary<AvatarIKGoal, (float posWeight, Vector3 pos, float rotWeight, Quaternion rot)> _ik = new();
         public AnimatorCullingMode cullingMode;
 
         /// <summary>Stand-in only: the host gives a humanoid its bones.</summary>
-        public void SetBone(HumanBodyBones bone, Transform t) => _bones[bone] = t;
+        public void SetBone(HumanBodyBones bone, Transform t) => m_bones.Add(new Bone { bone = bone, transform = t });
 
-        public bool isHuman => _bones.Count > 0;
-        public Transform GetBoneTransform(HumanBodyBones bone) => _bones.TryGetValue(bone, out var t) ? t : null;
+        public bool isHuman => m_bones.Count > 0;
+        public Transform GetBoneTransform(HumanBodyBones bone) => m_bones.Find(b => b.bone == bone)?.transform;
 
         private (float, Vector3, float, Quaternion) Ik(AvatarIKGoal g) => _ik.TryGetValue(g, out var v) ? v : default;
         public void SetIKPositionWeight(AvatarIKGoal g, float w) { var v = Ik(g); v.Item1 = w; _ik[g] = v; }
