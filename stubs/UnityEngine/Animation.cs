@@ -27,7 +27,6 @@ namespace UnityEngine
         public void SetIKPosition(AvatarIKGoal g, Vector3 p) { var v = Ik(g); v.Item2 = p; _ik[g] = v; }
         public void SetIKRotationWeight(AvatarIKGoal g, float w) { var v = Ik(g); v.Item3 = w; _ik[g] = v; }
         public void SetIKRotation(AvatarIKGoal g, Quaternion r) { var v = Ik(g); v.Item4 = r; _ik[g] = v; }
-        public float GetIKPositionWeight(AvatarIKGoal g) => Ik(g).Item1;
     }
 }
 

@@ -164,8 +164,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) c.m_done = true; }
-        public void StopAllCoroutines() { foreach (var c in Scene.Coroutines) if (c.m_owner == this) c.m_done = true; }
     }
 
     public class ScriptableObject : Object

@@ -76,7 +76,6 @@ namespace UnityEngine
         }
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 

@@ -31,7 +31,6 @@ public class HitData
 {
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public ZDOID m_attacker;
 
     public struct DamageTypes { public float m_damage, m_blunt, m_slash, m_pierce; }
@@ -150,7 +149,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_dead || GetHealth() <= 0f;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-    public float GetMaxHealth() => m_health;
     public virtual bool IsAttached() => false;
     public virtual bool IsSwimming() => ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel - 1.4f;
     public virtual float GetRunSpeedFactor() => 1f;
@@ -255,7 +253,6 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -361,7 +358,6 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
     public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
     public bool IsTeleporting() => false;
-    public float GetStamina() => m_stamina;
     public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
 
     public void UseStamina(float v)
@@ -370,7 +366,7 @@ public class Player : Humanoid
         m_staminaRegenTimer = 1f;
     }
 
-    protected override bool TakeInput() => !InventoryGui.IsVisible() && !Console.IsVisible();
+    protected override bool TakeInput() => !InventoryGui.IsVisible();
 
     /// <summary>What the player does this frame: move, run, jump, dodge (the game's input and AI call this).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -389,7 +385,6 @@ public class Player : Humanoid
     }
 
     public bool IsJumping() => m_verticalSpeed != 0f;
-    public bool InDodge() => m_dodgeTimer > 0f;
 
     private bool OnGround() => ZoneSystem.GroundHeight(transform.position + Vector3.up * 0.5f, out var y) && transform.position.y - y < 0.05f;
 

@@ -14,15 +14,14 @@ public class Game : MonoBehaviour
 
     /// <summary>Starts the game as Valheim does: ZNetScene and ObjectDB wake in one scene, then the world and its
     /// SpawnSystem, then the console.</summary>
-    public static void StartGame(bool objectDBFirst = false)
+    public static void StartGame()
     {
         BuildContent();
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         main.AddComponent<ZNet>();
-        if (objectDBFirst) AddObjectDB(main);
         main.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(s_prefabs);
-        if (!objectDBFirst) AddObjectDB(main);
+        main.AddComponent<ObjectDB>().m_items = new List<GameObject>(s_items);
         main.AddComponent<ZoneSystem>();
         foreach (var t in new[] { typeof(MessageHud), typeof(Hud), typeof(InventoryGui), typeof(DamageText), typeof(Console) })
             main.AddComponent(t);
@@ -44,12 +43,6 @@ public class Game : MonoBehaviour
         spawns.AddComponent<SpawnSystem>().m_spawnLists.Add(s_fishSpawns);
         spawns.SetActive(true);
         Terminal.InitTerminal();
-    }
-
-    private static void AddObjectDB(GameObject main)
-    {
-        var db = main.AddComponent<ObjectDB>();
-        db.m_items = new List<GameObject>(s_items);
     }
 
     /// <summary>Spawns the local player's character at a spot, with the camera at its eyes looking ahead.</summary>

@@ -206,7 +206,6 @@ public class ZNet : MonoBehaviour
 
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    public void SetNetTime(double time) => m_netTime = time;
 }
 
 public class ZSyncTransform : MonoBehaviour

@@ -85,7 +85,6 @@ public class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public Container GetCurrentContainer() => m_currentContainer;
 
     public void Show(Container container)
     {
@@ -158,7 +157,7 @@ public class Terminal : MonoBehaviour
         public string Command, Description;
         public bool IsCheat;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
+        public readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
             bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null)
@@ -171,7 +170,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
         public void RunAction(ConsoleEventArgs args) => m_action(args);
     }
 
@@ -237,9 +235,6 @@ public class Terminal : MonoBehaviour
 public class Console : Terminal
 {
     public static Console instance;
-    private bool m_visible;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsVisible() => instance != null && instance.m_visible;
-    public void SetVisible(bool visible) => m_visible = visible;
 }

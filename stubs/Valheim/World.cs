@@ -48,7 +48,6 @@ public class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
 
     public Heightmap.Biome GetBiome(Vector3 p) => p.x >= m_oceanFromX ? Heightmap.Biome.Ocean : Heightmap.Biome.Meadows;
 

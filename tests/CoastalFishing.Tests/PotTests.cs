@@ -49,6 +49,7 @@ namespace CoastalFishing.Tests
             Assert.Contains("Soaking for 0 min", pot.GetHoverText());
 
             pot.AddSoakMinutes(60f);
+            Assert.Contains("Equip a boat hook to haul it in", pot.GetHoverText());
             var hook = Give(p, Ids.BoatHook);
             p.EquipItem(hook);
             Aim(p, buoy.position + Vector3.up * 0.2f);
@@ -57,6 +58,7 @@ namespace CoastalFishing.Tests
 
             Karve.transform.position += new Vector3(3.5f, 0f, 0f);
             Run(0.1f);
+            Assert.Contains("Hook the buoy and haul", pot.GetHoverText());
             Aim(p, buoy.position + Vector3.up * 0.2f);
             Press("Use");
             Run(2f);
