@@ -49,6 +49,12 @@ namespace CoastalFishing.Tests
             // Holding fish, it stays out of the cart.
             Assert.False(box.CanPack(p, out var why));
             Assert.Equal("Empty the fish box first.", why);
+
+            // alt+Use carries it like the other gear.
+            Run(0.2f);
+            Press("AltPlace", "Use");
+            Run(3f);
+            Assert.Same(box, p.GetComponent<FishingAnimator>().Carried);
         }
 
         [Fact]

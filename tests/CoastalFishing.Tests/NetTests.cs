@@ -98,6 +98,11 @@ namespace CoastalFishing.Tests
         {
             var p = OnKarve();
             var net = NetBeside(p);
+            Press("AltPlace", "Use");
+            Press("Block");
+            Assert.Equal("You put the buoy back.", Messages.Last());
+            Assert.Equal("Idle", net.StateName);
+            Run(0.2f);
             ThrowFirstBuoy(p);
             Sail(25f);
             Assert.Equal("Deployed", net.StateName);
