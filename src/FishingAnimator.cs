@@ -722,6 +722,36 @@ namespace IxleLio
             animator.SetIKRotation(AvatarIKGoal.LeftHand, grip * Quaternion.Euler(0f, 0f, 90f));
             animator.SetIKRotation(AvatarIKGoal.RightHand, grip * Quaternion.Euler(0f, 0f, -90f));
         }
+
+        // A locked player stands still, facing LockedFacing; a carrying one can't jump or dodge.
+        [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
+        private static class PlayerSetControls
+        {
+            private static void Prefix(Player __instance, ref Vector3 movedir, ref bool attack, ref bool attackHold, ref bool jump, ref bool dodge)
+            {
+                var fa = __instance.GetComponent<FishingAnimator>();
+                if (fa == null) return;
+                if (fa.IsLocked)
+                {
+                    movedir = Vector3.zero;
+                    attack = attackHold = false;
+                    if (fa.LockedFacing.HasValue) Util.LookYawRef.Invoke(__instance) = fa.LockedFacing.Value;
+                }
+                if (fa.IsLocked || fa.Carried != null) jump = dodge = false;
+            }
+        }
+
+        // Running while carrying is CarryRunSpeedPenalty m/s slower (the game runs at m_runSpeed * this factor).
+        [HarmonyPatch(typeof(Player), nameof(Player.GetRunSpeedFactor))]
+        private static class PlayerRunSpeed
+        {
+            private static void Postfix(Player __instance, ref float __result)
+            {
+                var fa = __instance.GetComponent<FishingAnimator>();
+                if (fa != null && fa.Carried != null)
+                    __result = Mathf.Max(0f, __result - Plugin.CarryRunSpeedPenalty.Value / __instance.m_runSpeed);
+            }
+        }
     }
 
     /// <summary>Relays Unity's OnAnimatorIK onto the owning FishingAnimator.</summary>
@@ -743,36 +773,6 @@ namespace IxleLio
             }
 
             Owner.ApplyHandIK(_animator);
-        }
-    }
-
-    // A locked player stands still, facing LockedFacing; a carrying one can't jump or dodge.
-    [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
-    internal static class PlayerSetControls
-    {
-        private static void Prefix(Player __instance, ref Vector3 movedir, ref bool attack, ref bool attackHold, ref bool jump, ref bool dodge)
-        {
-            var fa = __instance.GetComponent<FishingAnimator>();
-            if (fa == null) return;
-            if (fa.IsLocked)
-            {
-                movedir = Vector3.zero;
-                attack = attackHold = false;
-                if (fa.LockedFacing.HasValue) Util.LookYawRef.Invoke(__instance) = fa.LockedFacing.Value;
-            }
-            if (fa.IsLocked || fa.Carried != null) jump = dodge = false;
-        }
-    }
-
-    // Running while carrying is CarryRunSpeedPenalty m/s slower (the game runs at m_runSpeed * this factor).
-    [HarmonyPatch(typeof(Player), nameof(Player.GetRunSpeedFactor))]
-    internal static class PlayerRunSpeed
-    {
-        private static void Postfix(Player __instance, ref float __result)
-        {
-            var fa = __instance.GetComponent<FishingAnimator>();
-            if (fa != null && fa.Carried != null)
-                __result = Mathf.Max(0f, __result - Plugin.CarryRunSpeedPenalty.Value / __instance.m_runSpeed);
         }
     }
 }
