@@ -1,6 +1,7 @@
 // Stand-in of the game's content, world and start for the Coastal Fishing mod: not the real game.
 // The prefabs the mod looks up by name carry only the parts it reads; the world is a coast of box colliders.
-// StartGame, SpawnPlayer and ResetScene are stand-in only: the host calls them where Valheim loads and spawns.
+// StartGame, SpawnPlayer, ResetScene and Get (a prefab by name) are stand-in only: the host calls them where Valheim
+// loads, spawns and looks up.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -114,6 +114,7 @@ public class Hud : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    /// <summary>Stand-in only: the crosshair's hover text, as the screen shows it.</summary>
     public string GetHoverText() => m_hoverName.text;
 
     private void Update()

@@ -10,15 +10,17 @@ using Xunit;
 namespace CoastalFishing.Tests
 {
     /// <summary>Loads the plug-in once per run, as example/ does, and starts each test from a fresh scene.</summary>
-    public abstract class HostTest
+    public abstract class HostTest : System.IDisposable
     {
         private static bool _loaded;
+        private static readonly System.Collections.Generic.List<System.Exception> Errors = new();
 
         protected HostTest()
         {
             if (!_loaded)
             {
                 _loaded = true;
+                Scene.OnException = Errors.Add;
                 if (Directory.Exists(BepInEx.Paths.ConfigPath)) Directory.Delete(BepInEx.Paths.ConfigPath, true);
                 var loader = new GameObject("BepInEx_Manager");
                 Object.DontDestroyOnLoad(loader);
@@ -27,6 +29,14 @@ namespace CoastalFishing.Tests
             Game.ResetScene();
             Random.InitState(1);
             Game.StartGame();
+        }
+
+        /// <summary>A script that threw in a frame fails the test, as it would show in the game's log.</summary>
+        public void Dispose()
+        {
+            var errors = Errors.ToList();
+            Errors.Clear();
+            if (errors.Count > 0) throw new System.AggregateException(errors);
         }
 
         /// <summary>Runs frames of 1/30 s for the given simulated time.</summary>
