@@ -117,6 +117,16 @@ namespace CoastalFishing.Tests
             Run(3.5f);
             Assert.Contains("You left the boat - the net was pulled back aboard.", Messages);
             Assert.Equal("Idle", net.StateName);
+
+            // Left paying out by a player who is gone: Use on its buoy resets it.
+            p.transform.position = Karve.transform.TransformPoint(new Vector3(0.8f, 0.6f, -2f));
+            net.Zdo.Set("mf_bstart", Karve.transform.TransformPoint(new Vector3(2.2f, 0f, -2f)));
+            net.Zdo.Set("mf_state", 1);
+            Run(0.2f);
+            Aim(p, net.transform.Find("buoy_start").position + Vector3.up * 0.2f);
+            Press("Use");
+            Assert.Equal("The net was left half-way; it's been reset.", Messages.Last());
+            Assert.Equal("Idle", net.StateName);
         }
 
         [Fact]

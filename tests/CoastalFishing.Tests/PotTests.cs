@@ -172,6 +172,18 @@ namespace CoastalFishing.Tests
         }
 
         [Fact]
+        public void TakingTheCatchKeepsWhatDoesNotFit()
+        {
+            var p = OnKarve();
+            var pot = PotBeside(p);
+            CatchList.Set(pot.Zdo, new List<string> { "Lobster_T1", "Crab_T1", "Lobster_T1", "Crab_T1", "Lobster_T1" });
+            Give(p, "Wood", 31 * 50);
+            Press("AltPlace", "Use");
+            Assert.Equal("Took 3; no room for the other 2. Bring a fish box.", Messages.Last());
+            Assert.Equal(new[] { "Crab_T1", "Crab_T1" }, CatchList.Get(pot.Zdo));
+        }
+
+        [Fact]
         public void RollPotFollowsSoakAndBait()
         {
             float Mean(float minutes, float bait, out float tier1Share)
