@@ -9,8 +9,7 @@ namespace CoastalFishing.Tests
     {
         private static ItemDrop.ItemData EquipHook(Player p)
         {
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Ids.BoatHook), 1);
-            var hook = p.GetInventory().GetAllItems().Last();
+            var hook = Give(p, Ids.BoatHook);
             p.EquipItem(hook);
             return hook;
         }

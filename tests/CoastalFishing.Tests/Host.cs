@@ -60,6 +60,23 @@ namespace CoastalFishing.Tests
             foreach (var b in buttons) ZInput.SetButton(b, false);
         }
 
+        /// <summary>Gear placed on the Karve's deck beside the player, with the camera on it.</summary>
+        protected static T GearBeside<T>(Player p, string prefab) where T : GearBase
+        {
+            var gear = Object.Instantiate(IxleLio.PrefabFactory.Get(prefab)).GetComponent<T>();
+            var at = p.transform.position + p.transform.right * 0.9f;
+            gear.PlaceAt(at, p.transform.rotation, Karve);
+            Run(0.1f);
+            Aim(p, at + Vector3.up * 0.2f);
+            return gear;
+        }
+
+        protected static ItemDrop.ItemData Give(Player p, string item, int amount = 1)
+        {
+            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
+            return p.GetInventory().GetAllItems().Last();
+        }
+
         protected static Ship Karve => Object.FindAnyObjectByType<Ship>();
 
         /// <summary>The local player on the Karve's deck, 2 m aft of its middle, facing its bow.</summary>

@@ -7,15 +7,7 @@ namespace CoastalFishing.Tests
 {
     public class NetTests : HostTest
     {
-        private static GillNetGear NetBeside(Player p)
-        {
-            var net = Object.Instantiate(PrefabFactory.Get(Ids.GillNetGear)).GetComponent<GillNetGear>();
-            var at = p.transform.position + p.transform.right * 0.9f;
-            net.PlaceAt(at, p.transform.rotation, Karve);
-            Run(0.1f);
-            Aim(p, at + Vector3.up * 0.2f);
-            return net;
-        }
+        private static GillNetGear NetBeside(Player p) => GearBeside<GillNetGear>(p, Ids.GillNetGear);
 
         /// <summary>alt+Use on the net, aim 8 m out to starboard, throw.</summary>
         private static Vector3 ThrowFirstBuoy(Player p)
@@ -62,8 +54,7 @@ namespace CoastalFishing.Tests
             Assert.True(Vector3.Distance(new Vector3(target.x, 30f, target.z), net.Zdo.GetVec3("mf_bstart", Vector3.zero)) < 0.01f);
 
             net.AddSoakMinutes(60f);
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Ids.BoatHook), 1);
-            p.EquipItem(p.GetInventory().GetAllItems().Last());
+            p.EquipItem(Give(p, Ids.BoatHook));
             var end = net.transform.Find("buoy_end").position;
             Karve.transform.position = new Vector3(end.x - 2.6f, 30f, end.z);
             Run(0.1f);

@@ -8,22 +8,7 @@ namespace CoastalFishing.Tests
 {
     public class PotTests : HostTest
     {
-        private static LobsterPotGear PotBeside(Player p)
-        {
-            var pot = Object.Instantiate(PrefabFactory.Get(Ids.LobsterPotGear)).GetComponent<LobsterPotGear>();
-            var ship = p.GetStandingOnShip();
-            var at = p.transform.position + p.transform.right * 0.9f;
-            pot.PlaceAt(at, p.transform.rotation, ship);
-            Run(0.1f);
-            Aim(p, at + Vector3.up * 0.3f);
-            return pot;
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string item, int amount = 1)
-        {
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
-            return p.GetInventory().GetAllItems().Last();
-        }
+        private static LobsterPotGear PotBeside(Player p) => GearBeside<LobsterPotGear>(p, Ids.LobsterPotGear);
 
         [Fact]
         public void BaitThrowSoakHaulAndTakeTheCatch()

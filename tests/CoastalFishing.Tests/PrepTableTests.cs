@@ -16,8 +16,6 @@ namespace CoastalFishing.Tests
             return p;
         }
 
-        private static void Give(Player p, string item, int amount) => p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
-
         private static Dictionary<string, int> Items(Player p) => p.GetInventory().GetAllItems()
             .GroupBy(i => i.m_dropPrefab.name).ToDictionary(g => g.Key, g => g.Sum(i => i.m_stack));
 
