@@ -146,7 +146,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual bool TakeInput() => true;
 
-    public virtual bool IsPlayer() => false;
     public bool IsDead() => m_dead || GetHealth() <= 0f;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public virtual bool IsAttached() => false;
@@ -349,7 +348,6 @@ public class Player : Humanoid
         return best;
     }
 
-    public override bool IsPlayer() => true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetRunSpeedFactor() => 1f;
