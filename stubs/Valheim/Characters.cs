@@ -348,7 +348,6 @@ public class Player : Humanoid
         return best;
     }
 
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetRunSpeedFactor() => 1f;
     public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("playerID", 0L) : 0L;
