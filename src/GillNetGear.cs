@@ -145,6 +145,8 @@ namespace IxleLio
                 case State.Feeding when IsMine(player):
                     Util.Center("Sail away from the first buoy to pay the net out, then press Shift+E to drop the end buoy.");
                     return true;
+                case State.Hauling when IsMine(player) && player.GetComponent<LocalFishingInput>().IsRunning:
+                    return true;
                 case State.Feeding:
                 case State.Hauling:
                     ClaimOwnership(); Zdo.Set(ZHaul, 0f); Zdo.Set(ZState, CurrentState == State.Hauling ? (int)State.Deployed : (int)State.Idle);

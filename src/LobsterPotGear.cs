@@ -109,6 +109,8 @@ namespace IxleLio
                 case State.Deployed:
                     TryHaul(player);
                     return true;
+                case State.Hauling when BusyPlayer == player.GetPlayerID() && player.GetComponent<LocalFishingInput>().IsRunning:
+                    return true;
                 case State.Hauling:
                     ClaimOwnership();
                     Zdo.Set(ZHaul, 0f);

@@ -27,6 +27,7 @@ namespace CoastalFishing.Tests
                 loader.AddComponent<Plugin>();
             }
             Game.ResetScene();
+            HaulHud.Hide(); // a haul cut off by the last test's failure leaves its HUD up
             Random.InitState(1);
             Game.StartGame();
         }

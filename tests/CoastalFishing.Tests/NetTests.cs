@@ -65,9 +65,11 @@ namespace CoastalFishing.Tests
             Run(2f);
             for (int i = 0; i < Plugin.NetHaulTaps.Value; i++)
             {
-                Press("Attack");
+                Press(i % 2 == 0 ? "Use" : "Attack");
+                if (i + 1 < Plugin.NetHaulTaps.Value) Assert.Equal("Hauling", net.StateName);
                 if (i == 20) Run(8f); // catch the breath: 40 taps need more stamina than a fresh player has
             }
+            Assert.DoesNotContain("The net was left half-way; it's been reset.", Messages);
             Run(2f);
             Assert.Equal("Idle", net.StateName);
             Assert.Same(Karve, net.BoundShip);

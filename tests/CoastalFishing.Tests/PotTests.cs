@@ -47,7 +47,14 @@ namespace CoastalFishing.Tests
             Aim(p, buoy.position + Vector3.up * 0.2f);
             Press("Use");
             Run(2f);
-            for (int i = 0; i < Plugin.PotHaulTaps.Value; i++) Press("Attack");
+            float seabed = pot.transform.position.y;
+            for (int i = 0; i < Plugin.PotHaulTaps.Value; i++)
+            {
+                Press("Use"); // the buoy still in view, as the haul HUD asks
+                if (i + 1 < Plugin.PotHaulTaps.Value) Assert.Equal("Hauling", pot.StateName);
+            }
+            Assert.True(pot.transform.position.y > seabed + 5f);
+            Assert.DoesNotContain("The pot was left half-hauled; it's back on the seabed.", Messages);
             Run(3f);
             Assert.Equal("Idle", pot.StateName);
             Assert.Same(Karve, pot.BoundShip);
@@ -149,8 +156,9 @@ namespace CoastalFishing.Tests
             Assert.Equal("Deployed", pot.StateName);
             Assert.Equal(0f, pot.Zdo.GetFloat("mf_haul", 1f));
 
-            // Left half-hauled (its hauler gone): Use lets it back down.
+            // Left half-hauled (its hauler's claim stale, no haul running): Use lets it back down.
             pot.Zdo.Set("mf_state", 2);
+            pot.Zdo.Set("mf_busy", p.GetPlayerID());
             Press("Use");
             Assert.Equal("The pot was left half-hauled; it's back on the seabed.", Messages.Last());
             Assert.Equal("Deployed", pot.StateName);
