@@ -386,7 +386,9 @@ namespace IxleLio
 
             var fallback = player.transform.position + player.transform.forward * 0.7f;
             var fallbackShip = ship;
-            foreach (var hit in Physics.RaycastAll(probe, Vector3.down, 3f, Util.PlaceMask, QueryTriggerInteraction.Ignore))
+            var hits = Physics.RaycastAll(probe, Vector3.down, 3f, Util.PlaceMask, QueryTriggerInteraction.Ignore);
+            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (var hit in hits)
             {
                 if (hit.collider.GetComponentInParent<GearBase>() == (GearBase)this) continue;
                 if (hit.collider.GetComponentInParent<Player>() != null) continue;

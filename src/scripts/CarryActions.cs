@@ -195,7 +195,9 @@ namespace IxleLio
 
             Vector3 pos = player.transform.position;
             Ship ship = null;
-            foreach (RaycastHit h in Physics.RaycastAll(want + Vector3.up * 1.5f, Vector3.down, 4f, Util.PlaceMask, QueryTriggerInteraction.Ignore))
+            RaycastHit[] below = Physics.RaycastAll(want + Vector3.up * 1.5f, Vector3.down, 4f, Util.PlaceMask, QueryTriggerInteraction.Ignore);
+            Array.Sort(below, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit h in below)
             {
                 if (h.collider.GetComponentInParent<Character>() != null || h.collider.GetComponentInParent<GearBase>() != null) continue;
                 pos = h.point;

@@ -81,13 +81,18 @@ namespace CoastalFishing.Tests
         [Fact]
         public void SecondGearIsSetDownAndBusyOrPackedGearIsHandled()
         {
-            var p = Game.SpawnPlayer(new Vector3(-4f, 34f, 3f));
+            // A wooden floor 1 m above the ground: the net goes down on the floor, not under it.
+            var floor = new GameObject("floor") { layer = LayerMask.NameToLayer("piece") };
+            floor.transform.position = new Vector3(-3f, 34.9f, 3f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(3f, 0.2f, 3f);
+            var p = Game.SpawnPlayer(new Vector3(-4f, 35f, 3f));
             var pot = CarryNew(p, Ids.LobsterPot);
             p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Ids.GillNet), 1);
             Run(0.5f);
             Assert.Equal("You can only carry one at a time - the gill net is beside you.", Messages.Last());
             var net = GearBase.Instances.OfType<GillNetGear>().Single();
             Assert.False(net.IsCarried);
+            Assert.Equal(35f, net.transform.position.y, 0.01f);
 
             // The cart in front: the carried pot goes into it.
             var cart = Object.FindAnyObjectByType<Vagon>();
