@@ -62,7 +62,7 @@ namespace IxleLio
                 player.HideHandItems(false, true);
                 gear.SetCarrier(player);
 
-                float len = fa.Play("PickUp", false, 0.2f, 2.2f);
+                float len = fa.Play(Clips.PickUp, false, 0.2f, 2.2f);
                 yield return new WaitForSeconds(len);
                 fa.Stop(0.35f);
             }
@@ -108,8 +108,8 @@ namespace IxleLio
                     ? Quaternion.Inverse(ship.transform.rotation) * rot
                     : rot;
 
-                float len = fa.Play("PutDown", false, 0.2f, 2.5f);
-                float release = ModAssets.Clip("PutDown") != null ? 1.9333333f : 0.30f;
+                float len = fa.Play(Clips.PutDown, false, 0.2f, 2.5f);
+                float release = ModAssets.Clip(Clips.PutDown) != null ? Clips.PutDownRelease : 0.30f;
                 yield return new WaitForSeconds(release);
 
                 if (gear != null)

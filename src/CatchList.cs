@@ -195,8 +195,8 @@ internal static class CatchSorting
     private static IEnumerator SortRoutine(Player player, FishingAnimator fa, GearBase source, FishBoxGear box)
     {
         fa.Lock();
-        bool clipOk = ModAssets.Clip("PlaceFishInFishBox") != null;
-        float scoopWait = clipOk ? 1.0666667f : 0.3f;
+        bool clipOk = ModAssets.Clip(Clips.PlaceFish) != null;
+        float scoopWait = clipOk ? Clips.PlaceFishGrab : 0.3f;
         float holdWait = clipOk ? 2.1f : 0.4f;
         var stowedHook = Util.FreeHands(player);                // re-drawn when the run ends
         try
@@ -208,8 +208,8 @@ internal static class CatchSorting
                 Vector3 flat = box.transform.position - player.transform.position;
                 flat.y = 0f;
                 if (flat.sqrMagnitude > 0.01f)
-                    Util.Face(player, Quaternion.Euler(0f, -75f, 0f) * flat.normalized);
-                float len = fa.Play("PlaceFishInFishBox", false, 0.2f, 1.2f);
+                    Util.Face(player, Quaternion.Euler(0f, -Clips.PlaceFishTurnDeg, 0f) * flat.normalized);
+                float len = fa.Play(Clips.PlaceFish, false, 0.2f, 1.2f);
                 yield return new WaitForSeconds(scoopWait);
                 string key = list[0];
                 int take = Mathf.Min(FishPerTrip, list.Count(k => k == key));

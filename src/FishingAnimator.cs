@@ -598,7 +598,7 @@ namespace IxleLio
             Vector3 target = default;
             bool prop = false;
             bool busy = false;
-            if (_clip == "PullInBuoyWithHook")
+            if (_clip == Clips.PullInBuoy)
             {
                 GearBase gear = FindGearBusyForMe();
                 busy = gear != null && gear.TryGetHookTarget(out target, out prop);

@@ -205,10 +205,10 @@ namespace IxleLio
             var time = fa.ClipTime;
             var yaw = Quaternion.Euler(0f, CarryYaw, 0f);
 
-            if (clip == "PickUp" && time < 0.93333334f) return false;
+            if (clip == Clips.PickUp && time < Clips.PickUpGrab) return false;
 
             // throw a buoy: rides on the right hand until the throw is released
-            if (clip == "ThrowBuoy" && time < 3.55f)
+            if (clip == Clips.ThrowBuoy && time < 3.55f)
             {
                 var tip = fa.Bone(HumanBodyBones.RightHand);
                 if (tip != null)
@@ -221,9 +221,9 @@ namespace IxleLio
             }
 
             // picking up, putting down and hauling a pot: held between the hands
-            bool liftOrPlace = (clip == "PickUp" && time < 2.1f) ||
-                (clip == "PutDown" && time < 2.0333333f) ||
-                (clip == "HaulPot_LiftAndPlace" && time < 4.4333334f);
+            bool liftOrPlace = (clip == Clips.PickUp && time < Clips.PickUpSettled) ||
+                (clip == Clips.PutDown && time < 2.0333333f) ||
+                (clip == Clips.PotLift && time < 4.4333334f);
             if (liftOrPlace)
             {
                 fa.GetHandsMid(out var above);
@@ -252,8 +252,8 @@ namespace IxleLio
         {
             if (fa == null || _carrier == null || fa.Player != _carrier) return 0f;
             var clip = fa.CurrentClip;
-            if (clip == "PickUp") return Mathf.Clamp01((fa.ClipTime - 2.1f) / 0.3f);
-            if (clip == "PutDown") return 0f;
+            if (clip == Clips.PickUp) return Mathf.Clamp01((fa.ClipTime - Clips.PickUpSettled) / 0.3f);
+            if (clip == Clips.PutDown) return 0f;
             if (clip != null) return 0f;
             return 1f;
         }

@@ -273,7 +273,7 @@ namespace IxleLio
                 {
                     fa.Lock();
                     locked = true;
-                    outro = fa.Play("FeedNet_Outro", false, 0.15f, 0.5f);
+                    outro = fa.Play(Clips.FeedOutro, false, 0.15f, 0.5f);
                     yield return new WaitForSeconds(outro * 0.6f);
                 }
                 ClaimOwnership();
@@ -382,9 +382,9 @@ namespace IxleLio
                 zdo.Set(ZState, (int)State.Hauling);
 
                 CarryActions.FaceTowards(player, buoy);
-                yield return new WaitForSeconds(fa.Play("PullInBuoyWithHook", false, 0.2f, 1.5f));
+                yield return new WaitForSeconds(fa.Play(Clips.PullInBuoy, false, 0.2f, 1.5f));
                 stowedHook = Util.FreeHands(player);
-                yield return HaulLoop.Run(player, fa, "Hauling the net", Plugin.NetHaulTaps.Value, 0f, "HaulNet_Intro", "HaulNet_Loop", p => { ClaimOwnership(); Zdo.Set(ZHaul, p); }, result);
+                yield return HaulLoop.Run(player, fa, "Hauling the net", Plugin.NetHaulTaps.Value, 0f, Clips.NetIntro, Clips.NetLoop, p => { ClaimOwnership(); Zdo.Set(ZHaul, p); }, result);
 
                 if (!result.Completed)
                 {
@@ -398,7 +398,7 @@ namespace IxleLio
                 float soakDays = (float)(Util.Now - zdo.GetLong(ZDeployTime, 0L)) / 60f;
                 List<string> caught = CatchList.RollNet(soakDays, zdo.GetFloat(ZLength, 20f), player.transform.position);
 
-                float outro = fa.Play("HaulNet_Outro", false, 0.2f, 1f);
+                float outro = fa.Play(Clips.NetOutro, false, 0.2f, 1f);
                 yield return new WaitForSeconds(outro * 0.5f);
 
                 Vector3 landing = player.transform.position + player.transform.forward * 0.8f;

@@ -218,14 +218,14 @@ namespace IxleLio
             {
                 CarryActions.FaceTowards(player, target);
                 player.HideHandItems(false, true);
-                var hasPickUp = ModAssets.Clip("PickUp") != null;
+                var hasPickUp = ModAssets.Clip(Clips.PickUp) != null;
                 SetCarrier(player);
-                fa.Play("PickUp", repeat: false, fade: 0.2f, clipMaxSeconds: 2.2f);
-                yield return new WaitForSeconds(hasPickUp ? 2.1f : 0.6f);
+                fa.Play(Clips.PickUp, repeat: false, fade: 0.2f, clipMaxSeconds: 2.2f);
+                yield return new WaitForSeconds(hasPickUp ? Clips.PickUpSettled : 0.6f);
 
-                var throwLen = fa.Play("ThrowBuoy", repeat: false, fade: 0.25f, clipMaxSeconds: 2f);
-                var hasThrowClip = ModAssets.Clip("ThrowBuoy") != null;
-                var release = hasThrowClip ? 3.5f : 0.5f;
+                var throwLen = fa.Play(Clips.ThrowBuoy, repeat: false, fade: 0.25f, clipMaxSeconds: 2f);
+                var hasThrowClip = ModAssets.Clip(Clips.ThrowBuoy) != null;
+                var release = hasThrowClip ? Clips.ThrowRelease : 0.5f;
                 yield return new WaitForSeconds(release);
 
                 var from = transform.position;
@@ -318,13 +318,13 @@ namespace IxleLio
                 zdo.Set(ZState, (int)State.Hauling);
 
                 CarryActions.FaceTowards(player, buoy);
-                var pullLen = fa.Play("PullInBuoyWithHook", repeat: false, fade: 0.2f, clipMaxSeconds: 1.5f);
+                var pullLen = fa.Play(Clips.PullInBuoy, repeat: false, fade: 0.2f, clipMaxSeconds: 1.5f);
                 yield return new WaitForSeconds(pullLen);
 
                 // Free the hands, then the haul taps.
                 stowedHook = Util.FreeHands(player);
                 yield return HaulLoop.Run(player, fa, "Hauling the pot", Plugin.PotHaulTaps.Value, startProgress: 0f,
-                    "HaulPot_Intro", "HaulPot_Loop",
+                    Clips.PotIntro, Clips.PotLoop,
                     progress =>
                     {
                         ClaimOwnership();
@@ -343,9 +343,9 @@ namespace IxleLio
                 // Hauled: the catch is rolled now, from how long the pot soaked.
                 var minutes = (float)(Util.Now - zdo.GetLong(ZDeployTime, 0)) / 60f;
                 var caught = CatchList.RollPot(minutes, zdo.GetFloat(ZBaitMult, 0.5f));
-                var lift = fa.Play("HaulPot_LiftAndPlace", repeat: false, fade: 0.2f, clipMaxSeconds: 1.5f);
-                var clipOk = ModAssets.Clip("HaulPot_LiftAndPlace") != null;
-                yield return new WaitForSeconds(clipOk ? 2.4f : 0.3f);
+                var lift = fa.Play(Clips.PotLift, repeat: false, fade: 0.2f, clipMaxSeconds: 1.5f);
+                var clipOk = ModAssets.Clip(Clips.PotLift) != null;
+                yield return new WaitForSeconds(clipOk ? Clips.PotLiftGrab : 0.3f);
 
                 SetCarrier(player);
                 yield return new WaitForSeconds(clipOk ? 1.9333334f : 0.6f);
@@ -359,10 +359,10 @@ namespace IxleLio
                 zdo.Set(ZHaulShip, ZDOID.None);
                 CatchList.Set(zdo, caught);
                 fa.Carried = null;
-                yield return new WaitForSeconds(Mathf.Max(0f, lift - (clipOk ? 4.3333335f : 0.9f) - 0.1f));
+                yield return new WaitForSeconds(Mathf.Max(0f, lift - (clipOk ? Clips.PotLiftSetDown : 0.9f) - 0.1f));
 
-                fa.Play("HaulPot_Outro", repeat: false, fade: 0.15f, clipMaxSeconds: 0.5f);
-                yield return new WaitForSeconds(Mathf.Max(ModAssets.ClipLength("HaulPot_Outro", 0.5f) - 0.3f, 0f));
+                fa.Play(Clips.PotOutro, repeat: false, fade: 0.15f, clipMaxSeconds: 0.5f);
+                yield return new WaitForSeconds(Mathf.Max(ModAssets.ClipLength(Clips.PotOutro, 0.5f) - 0.3f, 0f));
                 fa.Stop(0.3f);
                 Util.Center(caught.Count == 0
                     ? "The pot came up empty. Leave it down longer next time."
