@@ -14,7 +14,7 @@ namespace IxleLio
         private const string ZCrafterId = "mf_hook_cid";
         private const string ZCrafterName = "mf_hook_cname";
 
-        public override string ItemName => "MF_BoatHook";
+        public override string ItemName => Ids.BoatHook;
         public override string DisplayName => "Boat hook";
 
         protected override void AppendHoverText(StringBuilder sb)
@@ -31,7 +31,7 @@ namespace IxleLio
         private void PickUp(Player player)
         {
             var zdo = Zdo;
-            var prefab = Util.ItemPrefab("MF_BoatHook");
+            var prefab = Util.ItemPrefab(Ids.BoatHook);
             var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (zdo == null || drop == null) return;
             var item = drop.m_itemData.Clone();
@@ -56,7 +56,7 @@ namespace IxleLio
         /// <summary>Lays the held boat hook down, storing its durability, quality, variant and crafter.</summary>
         public static void TryLayDown(Player player, ItemDrop.ItemData hook)
         {
-            var prefab = PrefabFactory.Get("MF_BoatHookGear");
+            var prefab = PrefabFactory.Get(Ids.BoatHookGear);
             if (prefab == null || hook == null) return;
             if (!CarryActions.FindPlacement(player, typeof(BoatHookGear), "Boat hook", null,
                     out var at, out var rotation, out var ship)) return;
@@ -111,7 +111,7 @@ namespace IxleLio
 
         private static string Compute(Player player)
         {
-            if (!Util.IsEquipped(player, "MF_BoatHook")) return null;
+            if (!Util.IsEquipped(player, Ids.BoatHook)) return null;
             if (player.IsDead() || player.InPlaceMode() || player.IsAttached() || player.IsSwimming()) return null;
             var animator = player.GetComponent<FishingAnimator>();
             if (animator == null || animator.IsLocked || animator.Aiming || animator.Carried != null) return null;
@@ -119,7 +119,7 @@ namespace IxleLio
             if (hover != null && hover.GetComponentInParent<Interactable>() != null) return null;
             if (!CarryActions.FindPlacement(player, typeof(BoatHookGear), "Boat hook", null,
                     true, out _, out _, out var ship)) return null;
-            return Util.Localize(Util.KeyHint("$KEY_AltPlace + $KEY_Use",
+            return Util.Localize(Util.KeyHint(Util.KeyAltUse,
                 ship != null ? "Lay the boat hook on the deck" : "Lay the boat hook down"));
         }
     }

@@ -406,7 +406,7 @@ namespace IxleLio
         {
             Util.Center(Util.Localize(
                 "Carrying the " + gear.DisplayName.ToLowerInvariant() + "\n" +
-                Util.KeyHint("$KEY_Use", "Put it down - on the deck, the ground or in a cart") + "\n" +
+                Util.KeyHint(Util.KeyUse, "Put it down - on the deck, the ground or in a cart") + "\n" +
                 "Hold " + Util.KeyHint("$KEY_Block", "Face where you look while walking")));
         }
     }

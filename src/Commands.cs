@@ -53,7 +53,7 @@ internal static class Commands
 
         new Terminal.ConsoleCommand("mf_status", "[Coastal Fishing] show bundle and nearby gear status", (args) =>
         {
-            args.Context.AddString($"Coastal Fishing 2.2.6: {ModAssets.Summary()}");
+            args.Context.AddString($"{Plugin.Name} {Plugin.Version}: {ModAssets.Summary()}");
             var me = Player.m_localPlayer;
             if (me == null) return;
             foreach (var g in GearBase.Instances.Where(g => Vector3.Distance(g.transform.position, me.transform.position) < 80f))

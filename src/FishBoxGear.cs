@@ -14,7 +14,7 @@ namespace IxleLio
         private static readonly int[] FillThresholds = { 1, 16, 41 };
         private int _shownFill = -1;
 
-        public override string ItemName { get { return "MF_FishBox"; } }
+        public override string ItemName { get { return Ids.FishBox; } }
         public override string DisplayName { get { return "Fish box"; } }
         public Container Container { get { return _container; } }
 

@@ -643,7 +643,7 @@ namespace IxleLio
 
             if (_boatHookHash == 0)
             {
-                _boatHookHash = Util.StableHash("MF_BoatHook");
+                _boatHookHash = Util.StableHash(Ids.BoatHook);
             }
 
             if (RightItemHashRef(_vis) != _boatHookHash)

@@ -62,9 +62,9 @@ namespace IxleLio
         {
             switch (itemName)
             {
-                case "MF_LobsterPot": return PrefabFactory.Get("MF_LobsterPotGear");
-                case "MF_GillNet": return PrefabFactory.Get("MF_GillNetGear");
-                case "MF_FishBox": return PrefabFactory.Get("MF_FishBoxGear");
+                case Ids.LobsterPot: return PrefabFactory.Get(Ids.LobsterPotGear);
+                case Ids.GillNet: return PrefabFactory.Get(Ids.GillNetGear);
+                case Ids.FishBox: return PrefabFactory.Get(Ids.FishBoxGear);
                 default: return null;
             }
         }
@@ -339,7 +339,7 @@ namespace IxleLio
         // the hover line: Use hooks the buoy from within reach (needs a boat hook equipped)
         protected static string HookHint(Player player, Vector3 buoy)
         {
-            if (player == null || !Util.IsEquipped(player, "MF_BoatHook"))
+            if (player == null || !Util.IsEquipped(player, Ids.BoatHook))
                 return "\n<color=#aaaaaa>Equip a boat hook to haul it in</color>";
             if (!CheckHookReach(player, buoy, false))
                 return $"\n<color=#ffaa66>Too far to hook - get within {Plugin.HookReach.Value:F1} m of the buoy</color>";
@@ -621,8 +621,8 @@ namespace IxleLio
         }
 
         // the keys the hover hints are shown for
-        protected const string KeyUse = "$KEY_Use";
-        protected const string KeyAltUse = "$KEY_AltPlace + $KEY_Use";
+        protected const string KeyUse = Util.KeyUse;
+        protected const string KeyAltUse = Util.KeyAltUse;
 
         protected static string Key(string key, string action) { return "\n" + Util.KeyHint(key, action); }
 

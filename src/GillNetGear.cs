@@ -30,7 +30,7 @@ namespace IxleLio
         private const float MinThrow = 3f, MaxThrow = 14f;
         private const float BombThrowRelease = 0.45f;    // when the throw_bomb animation lets go of the buoy
 
-        public override string ItemName => "MF_GillNet";
+        public override string ItemName => Ids.GillNet;
         public override string DisplayName => "Gill net";
         private State CurrentState => (State)(Zdo?.GetInt(ZState, 0) ?? 0);
 
@@ -43,7 +43,7 @@ namespace IxleLio
             _endBuoy = new BuoyVisual(transform, "buoy_end");
             _catch = new CatchDisplay(transform, 8, Mathf.Max(0.35f, LocalBounds.extents.x), LocalBounds.min.y + 0.03f);
             // the net model, one long side laid along local X, with its colliders taken off
-            _net = Object.Instantiate(ModAssets.Model("Model_NetDeployed",
+            _net = Object.Instantiate(ModAssets.Model(Ids.ModelNetDeployed,
                 new Vector3(10f, 2f, 0.05f)), transform, false);
             _net.name = "net";
             foreach (Collider c in _net.GetComponentsInChildren<Collider>(true)) Destroy(c);
@@ -122,7 +122,7 @@ namespace IxleLio
         // with a boat hook equipped, a set net's buoys can be reached from further away
         public override float GetHoverOffset()
         {
-            if (CurrentState != State.Deployed || !Util.IsEquipped(Player.m_localPlayer, "MF_BoatHook")) return 0f;
+            if (CurrentState != State.Deployed || !Util.IsEquipped(Player.m_localPlayer, Ids.BoatHook)) return 0f;
             return Plugin.HookReachBonus.Value;
         }
 
@@ -343,7 +343,7 @@ namespace IxleLio
         {
             FishingAnimator fa = player.GetComponent<FishingAnimator>();
             if (fa == null || fa.IsLocked) return;
-            if (!Util.IsEquipped(player, "MF_BoatHook"))
+            if (!Util.IsEquipped(player, Ids.BoatHook))
             {
                 Util.Center("You need a boat hook equipped to reach the buoy.");
                 return;

@@ -116,7 +116,7 @@ internal sealed class HaulHud : MonoBehaviour
             GUI.color = Color.white;
             y += barH + pad * 3f;
             _haulHint ??= Util.Localize(
-                "Tap " + Util.KeyHint("$KEY_Use", "") + "or " + Util.KeyHint("$KEY_Attack", "") + "to haul      " + Util.KeyHint("$KEY_Block", "Let go"));
+                "Tap " + Util.KeyHint(Util.KeyUse, "") + "or " + Util.KeyHint("$KEY_Attack", "") + "to haul      " + Util.KeyHint("$KEY_Block", "Let go"));
             y = TextBlock(_haulHint, x, y, width, pad, label, 0.50f);
         }
         else if (!string.IsNullOrEmpty(_prompt))
@@ -153,7 +153,7 @@ internal sealed class BuoyVisual
 
     public BuoyVisual(Transform parent, string name)
     {
-        Root = Object.Instantiate(ModAssets.Model("Model_Buoy", new Vector3(0.3f, 0.55f, 0.3f)), parent, false);
+        Root = Object.Instantiate(ModAssets.Model(Ids.ModelBuoy, new Vector3(0.3f, 0.55f, 0.3f)), parent, false);
         Root.name = name;
         Root.SetActive(false);
         Util.SetLayerRecursive(Root, Util.GearLayer);       // same layer as the other gear

@@ -24,27 +24,27 @@ namespace IxleLio
 
             list.Add(new ItemDef
             {
-                Name = "MF_LobsterPot", Template = "Wood", Model = "Model_LobsterPot", Icon = "LobsterPot",
+                Name = Ids.LobsterPot, Template = "Wood", Model = "Model_LobsterPot", Icon = "LobsterPot",
                 DisplayName = "Lobster pot",
                 Description = "Too big for your pack: you carry it in your arms, and can set it down on your boat, on the ground or in a cart. Bait it, then throw it over the side in deep water.",
                 Type = ItemDrop.ItemData.ItemType.Misc, Stack = 1, Weight = 10f,
                 PlaceholderSize = new Vector3(0.70f, 0.45f, 0.50f),
                 Station = "piece_workbench",
-                Recipe = new[] { ("Wood", 10), ("Thistle", 5), ("MF_FishingBuoy", 1) }
+                Recipe = new[] { ("Wood", 10), ("Thistle", 5), (Ids.Buoy, 1) }
             });
             list.Add(new ItemDef
             {
-                Name = "MF_GillNet", Template = "Wood", Model = "Model_NetPile", Icon = "GillNet",
+                Name = Ids.GillNet, Template = "Wood", Model = "Model_NetPile", Icon = "GillNet",
                 DisplayName = "Gill net",
                 Description = "Too big for your pack: you carry it in your arms, and can set it down on your boat, on the ground or in a cart. From your boat, throw the first buoy, sail away while the net pays out, then drop the end buoy.",
                 Type = ItemDrop.ItemData.ItemType.Misc, Stack = 1, Weight = 8f,
                 PlaceholderSize = new Vector3(0.80f, 0.35f, 0.60f),
                 Station = "piece_workbench",
-                Recipe = new[] { ("Thistle", 15), ("MF_FishingBuoy", 2) }
+                Recipe = new[] { ("Thistle", 15), (Ids.Buoy, 2) }
             });
             list.Add(new ItemDef
             {
-                Name = "MF_FishBox", Template = "Wood", Model = "Model_FishBox_Empty", Icon = "FishBox",
+                Name = Ids.FishBox, Template = "Wood", Model = "Model_FishBox_Empty", Icon = "FishBox",
                 DisplayName = "Fish box",
                 Description = "Too big for your pack: you carry it in your arms, and can set it down on your boat, on the ground or in a cart. Keeps your catch on deck.",
                 Type = ItemDrop.ItemData.ItemType.Misc, Stack = 1, Weight = 6f,
@@ -54,17 +54,17 @@ namespace IxleLio
             });
             list.Add(new ItemDef
             {
-                Name = "MF_BoatHook", Template = "SpearFlint", Model = "Model_BoatHook", Icon = "BoatHook",
+                Name = Ids.BoatHook, Template = "SpearFlint", Model = "Model_BoatHook", Icon = "BoatHook",
                 DisplayName = "Boat hook",
                 Description = "Equip it to reach and pull in buoys from the boat. With it equipped, Shift+E lays it down on the deck or the ground.",
                 Type = ItemDrop.ItemData.ItemType.OneHandedWeapon, Stack = 1, Weight = 2f,
-                Equippable = true, PlaceholderSize = new Vector3(0.05f, 0.05f, 2.2f), Scale = 0.6128335f,
+                Equippable = true, PlaceholderSize = new Vector3(0.05f, 0.05f, 2.2f), Scale = BoatHookModel.Scale,
                 Station = "forge",
                 Recipe = new[] { ("Wood", 2), ("BronzeNails", 1) }
             });
             list.Add(new ItemDef
             {
-                Name = "MF_FishingBuoy", Template = "Wood", Model = "Model_Buoy", Icon = "FishingBuoy",
+                Name = Ids.Buoy, Template = "Wood", Model = Ids.ModelBuoy, Icon = "FishingBuoy",
                 DisplayName = "Fishing buoy",
                 Description = "Marks gear in the water. Used to make pots and nets.",
                 Stack = 10, Weight = 1f,
@@ -73,9 +73,9 @@ namespace IxleLio
                 Recipe = new[] { ("Wood", 2), ("Raspberry", 2) }
             });
 
-            list.Add(Scaled(Raw("MF_CrabToes_Raw", "CrabToes_Raw", "Raw crab claws", "Cook them in a cauldron."), 0.6f));
-            list.Add(Scaled(Food("MF_CrabToes_Cooked", "CrabToes_Cooked", "Boiled crab claws", "Sweet, succulent claw meat.", 80, 55), 0.6f));
-            list.Add(Food("MF_Lobster_Boiled", "Lobster_Boiled", "Boiled lobster", "A whole boiled lobster. A real feast.", 75, 50));
+            list.Add(Scaled(Raw(Ids.CrabToesRaw, "CrabToes_Raw", "Raw crab claws", "Cook them in a cauldron."), 0.6f));
+            list.Add(Scaled(Food(Ids.CrabToesCooked, "CrabToes_Cooked", "Boiled crab claws", "Sweet, succulent claw meat.", 80, 55), 0.6f));
+            list.Add(Food(Ids.LobsterBoiled, "Lobster_Boiled", "Boiled lobster", "A whole boiled lobster. A real feast.", 75, 50));
 
             // The fillet and the roasted dish, one pair per fish species.
             Dictionary<string, (int, int, string)> dishes = new Dictionary<string, (int, int, string)>
@@ -111,7 +111,7 @@ namespace IxleLio
                     list.Add(new ItemDef
                     {
                         Name = Ids.Catch(species, tier), Template = "FishRaw",
-                        Model = Ids.Model(string.Format("{0}_T{1}", species, tier)), Icon = string.Format("{0}_T{1}", species, tier),
+                        Model = Ids.Model(Ids.CatchKey(species, tier)), Icon = Ids.CatchKey(species, tier),
                         DisplayName = sizeWords[tier - 1] + " " + species.ToLowerInvariant(),
                         Description = lineDesc[species],
                         Stack = 10, Weight = 0.6f + tier * 0.5f,

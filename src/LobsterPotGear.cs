@@ -37,7 +37,7 @@ namespace IxleLio
             ("LoxMeat", 1.0f, "decent"),
         };
 
-        public override string ItemName => "MF_LobsterPot";
+        public override string ItemName => Ids.LobsterPot;
         public override string DisplayName => "Lobster pot";
 
         private enum State { Idle, Deployed, Hauling }
@@ -91,7 +91,7 @@ namespace IxleLio
         public override string GetHoverName() => CurrentState == State.Idle ? DisplayName : "Lobster pot buoy";
 
         public override float GetHoverOffset() =>
-            CurrentState == State.Deployed && Util.IsEquipped(Player.m_localPlayer, "MF_BoatHook")
+            CurrentState == State.Deployed && Util.IsEquipped(Player.m_localPlayer, Ids.BoatHook)
                 ? Plugin.HookReachBonus.Value : 0f;
 
         protected override bool OnInteract(Player player, bool alt)
@@ -274,7 +274,7 @@ namespace IxleLio
         {
             var fa = player.GetComponent<FishingAnimator>();
             if (fa == null || fa.IsLocked) return;
-            if (!Util.IsEquipped(player, "MF_BoatHook"))
+            if (!Util.IsEquipped(player, Ids.BoatHook))
             {
                 Util.Center("You need a boat hook equipped to reach the buoy.");
                 return;
@@ -509,7 +509,7 @@ namespace IxleLio
 
         private static float BaitMultiplier(string prefabName)
         {
-            if (string.IsNullOrEmpty(prefabName) || prefabName.StartsWith("MF_")) return 0f;
+            if (string.IsNullOrEmpty(prefabName) || prefabName.StartsWith(Ids.Prefix)) return 0f;
             foreach (var bait in Baits)
                 if (prefabName.StartsWith(bait.prefab)) return bait.multiplier;
             return 0f;

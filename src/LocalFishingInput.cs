@@ -115,7 +115,7 @@ namespace IxleLio
             // find the boat hook among the equipped items
             foreach (ItemDrop.ItemData item in _player.GetInventory().GetEquippedItems())
             {
-                if (Util.ItemPrefabName(item) != "MF_BoatHook") continue;
+                if (Util.ItemPrefabName(item) != Ids.BoatHook) continue;
                 BoatHookGear.TryLayDown(_player, item);
                 return;
             }

@@ -148,7 +148,7 @@ internal static class ModAssets
         tex.SetPixels(pixels);
         tex.Apply();
         icon = Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-        icon.name = "Icon_" + key;
+        icon.name = Ids.Icon(key);
         FallbackIcons[key] = icon;
         return icon;
     }

@@ -5,7 +5,7 @@ using HarmonyLib;
 
 namespace IxleLio
 {
-    [BepInPlugin(Guid, "Coastal Fishing", "2.2.6")]
+    [BepInPlugin(Guid, Name, Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "bradatro.valheim.coastalfishing";

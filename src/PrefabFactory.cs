@@ -65,23 +65,23 @@ namespace IxleLio
                     TryBuildItem(def);
                 }
             }
-            if (!Built.ContainsKey("MF_LobsterPotGear"))
+            if (!Built.ContainsKey(Ids.LobsterPotGear))
             {
-                Add(BuildGear<LobsterPotGear>("MF_LobsterPotGear", "Model_LobsterPot", new Vector3(0.7f, 0.45f, 0.5f)));
+                Add(BuildGear<LobsterPotGear>(Ids.LobsterPotGear, "Model_LobsterPot", new Vector3(0.7f, 0.45f, 0.5f)));
             }
-            if (!Built.ContainsKey("MF_GillNetGear"))
+            if (!Built.ContainsKey(Ids.GillNetGear))
             {
-                Add(BuildGear<GillNetGear>("MF_GillNetGear", "Model_NetPile", new Vector3(0.8f, 0.35f, 0.6f)));
+                Add(BuildGear<GillNetGear>(Ids.GillNetGear, "Model_NetPile", new Vector3(0.8f, 0.35f, 0.6f)));
             }
-            if (!Built.ContainsKey("MF_FishBoxGear"))
+            if (!Built.ContainsKey(Ids.FishBoxGear))
             {
                 Add(BuildFishBox());
             }
-            if (!Built.ContainsKey("MF_BoatHookGear"))
+            if (!Built.ContainsKey(Ids.BoatHookGear))
             {
                 Add(BuildBoatHookGear());
             }
-            if (!Built.ContainsKey("MF_PrepTable"))
+            if (!Built.ContainsKey(Ids.PrepTable))
             {
                 Add(BuildPrepTable());
             }
@@ -133,7 +133,7 @@ namespace IxleLio
 
             if (def.Equippable && templateAttach != null)
             {
-                BuildAttach(prefab, model, templateAttach, def.Name == "MF_BoatHook");
+                BuildAttach(prefab, model, templateAttach, def.Name == Ids.BoatHook);
             }
             Util.SetLayerRecursive(prefab, template.layer);
 
@@ -179,7 +179,7 @@ namespace IxleLio
             }
             if (boatHook)
             {
-                if (BoatHookModel.Place(held.transform, BoatHookModel.SpearTipDir, -BoatHookModel.SpearTipDir * 0.45f))
+                if (BoatHookModel.Place(held.transform, BoatHookModel.SpearTipDir, -BoatHookModel.SpearTipDir * BoatHookModel.HandleBehindHand))
                 {
                     BuildBoatHookBack(prefab, model, templateAttach);
                     return;
@@ -293,7 +293,7 @@ namespace IxleLio
 
         static GameObject BuildFishBox()
         {
-            GameObject prefab = NewNetworkedRoot("MF_FishBoxGear");
+            GameObject prefab = NewNetworkedRoot(Ids.FishBoxGear);
             Vector3 placeholderSize = new Vector3(0.9f, 0.4f, 0.55f);
             for (int i = 0; i < Ids.FishBoxFillModels.Length; i++)
             {
@@ -338,7 +338,7 @@ namespace IxleLio
 
         static GameObject BuildBoatHookGear()
         {
-            GameObject prefab = NewNetworkedRoot("MF_BoatHookGear");
+            GameObject prefab = NewNetworkedRoot(Ids.BoatHookGear);
             GameObject visual = new GameObject("visual");
             visual.transform.SetParent(prefab.transform, false);
             GameObject model = UnityEngine.Object.Instantiate(ModAssets.Model("Model_BoatHook", new Vector3(0.05f, 0.05f, 2.2f)), visual.transform, false);
@@ -370,7 +370,7 @@ namespace IxleLio
                 return null;
             }
             GameObject prefab = UnityEngine.Object.Instantiate(template, Holder, false);
-            prefab.name = "MF_PrepTable";
+            prefab.name = Ids.PrepTable;
             foreach (CraftingStation copied in prefab.GetComponentsInChildren<CraftingStation>(true))
             {
                 UnityEngine.Object.DestroyImmediate(copied);

@@ -11,7 +11,7 @@ namespace IxleLio
 
         public string GetHoverText() =>
             Util.Localize("Preparation table\n" +
-                          Util.KeyHint("$KEY_Use", "Clean a fish (hold to keep going)") + "\n" +
+                          Util.KeyHint(Util.KeyUse, "Clean a fish (hold to keep going)") + "\n" +
                           Util.KeyHint("1-8", "Clean a specific fish from your hotbar"));
 
         public float GetHoverOffset() => 0f;
@@ -41,7 +41,7 @@ namespace IxleLio
             int amount;
             if (species == "Crab")
             {
-                result = "MF_CrabToes_Raw";
+                result = Ids.CrabToesRaw;
                 amount = ItemDefs.CrabToeYield(size);
             }
             else if (species == "Lobster")

@@ -51,11 +51,11 @@ internal static class Registration
 
         // Cauldron dishes: a lobster of each tier boils into as many dishes as its tier
         for (int tier = 1; tier <= 3; tier++)
-            if (AddRecipe(db, $"Recipe_MF_Lobster_Boiled_T{tier}", "MF_Lobster_Boiled", tier, "piece_cauldron",
+            if (AddRecipe(db, $"Recipe_{Ids.LobsterBoiled}_T{tier}", Ids.LobsterBoiled, tier, "piece_cauldron",
                     new[] { (Ids.Catch("Lobster", tier), 1) }))
                 n++;
-        if (AddRecipe(db, "Recipe_MF_CrabToes_Cooked", "MF_CrabToes_Cooked", 2, "piece_cauldron",
-                new[] { ("MF_CrabToes_Raw", 2) }))
+        if (AddRecipe(db, "Recipe_" + Ids.CrabToesCooked, Ids.CrabToesCooked, 2, "piece_cauldron",
+                new[] { (Ids.CrabToesRaw, 2) }))
             n++;
         return n;
     }
@@ -97,7 +97,7 @@ internal static class Registration
 
     private static void AddPrepTableToHammer(ObjectDB db)
     {
-        var piece = PrefabFactory.Get("MF_PrepTable");
+        var piece = PrefabFactory.Get(Ids.PrepTable);
         var build = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
         if (piece == null || build == null) return;
         if (!build.m_pieces.Exists(p => p != null && p.name == piece.name)) build.m_pieces.Add(piece);

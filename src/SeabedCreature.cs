@@ -179,7 +179,7 @@ namespace IxleLio
 
         public string GetHoverText()
         {
-            return _dead ? string.Empty : Util.Localize(m_displayName + "\n" + Util.KeyHint("$KEY_Use", "Grab"));
+            return _dead ? string.Empty : Util.Localize(m_displayName + "\n" + Util.KeyHint(Util.KeyUse, "Grab"));
         }
 
         public string GetHoverName()

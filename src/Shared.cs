@@ -290,7 +290,7 @@ namespace IxleLio
             ItemDrop.ItemData hook = null;
             foreach (ItemDrop.ItemData item in p.GetInventory().GetEquippedItems())
             {
-                if (ItemPrefabName(item) == "MF_BoatHook")
+                if (ItemPrefabName(item) == Ids.BoatHook)
                     hook = item;
             }
 

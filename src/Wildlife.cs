@@ -61,7 +61,7 @@ namespace IxleLio
                 crab.WalkSpeed = 0.5f;
                 crab.FleeSpeed = 1.5f;
                 crab.GrabItem = Ids.Catch("Crab", tier);
-                crab.DropItem = "MF_CrabToes_Raw";
+                crab.DropItem = Ids.CrabToesRaw;
                 crab.DropMin = ItemDefs.CrabToeYield(tier);
                 crab.DropMax = ItemDefs.CrabToeYield(tier);
                 crab.MinDepth = minDepth[s];
@@ -80,19 +80,19 @@ namespace IxleLio
 
         private static readonly CrabSpec[] Crabs =
         {
-            new CrabSpec { Name = "MF_CoastalCrab_Small", Display = "Coastal crab", Template = "Hare",
+            new CrabSpec { Name = Ids.CrabSmall, Display = "Coastal crab", Template = "Hare",
                 Tier = 1, Health = 15f, Width = 0.35f, Speed = 2.2f, RunSpeed = 4f, ViewRange = 8f,
                 DropMin = 1, DropMax = 2, MaxSpawned = 3, Interval = 300f, Chance = 40f,
                 GroupMin = 1, GroupMax = 3, GroupRadius = 4f },
-            new CrabSpec { Name = "MF_CoastalCrab_Large", Display = "Large coastal crab", Template = "Hare",
+            new CrabSpec { Name = Ids.CrabLarge, Display = "Large coastal crab", Template = "Hare",
                 Tier = 2, Health = 30f, Width = 0.55f, Speed = 2f, RunSpeed = 4f, ViewRange = 9f,
                 DropMin = 2, DropMax = 3, MaxSpawned = 2, Interval = 600f, Chance = 25f,
                 GroupMin = 1, GroupMax = 2, GroupRadius = 4f },
-            new CrabSpec { Name = "MF_CoastalCrab_Giant", Display = "Giant coastal crab", Template = "Hare",
+            new CrabSpec { Name = Ids.CrabGiant, Display = "Giant coastal crab", Template = "Hare",
                 Tier = 3, Health = 60f, Width = 0.9f, Speed = 1.8f, RunSpeed = 3.6f, ViewRange = 10f,
                 DropMin = 4, DropMax = 5, MaxSpawned = 1, Interval = 1200f, Chance = 10f,
                 GroupMin = 1, GroupMax = 1, GroupRadius = 0f },
-            new CrabSpec { Name = "MF_CoastalCrab_Swarm", Display = "Coastal crab swarm", Template = "Neck",
+            new CrabSpec { Name = Ids.CrabSwarm, Display = "Coastal crab swarm", Template = "Neck",
                 Tier = 1, Health = 10f, Width = 0.3f, Speed = 2.5f, RunSpeed = 5f, ViewRange = 16f,
                 DropMin = 1, DropMax = 1, Hostile = true, MaxSpawned = 6, Interval = 1800f, Chance = 8f,
                 GroupMin = 4, GroupMax = 6, GroupRadius = 5f },
@@ -174,7 +174,7 @@ namespace IxleLio
         private static GameObject BuildCrab(CrabSpec spec)
         {
             GameObject original = FindTemplate(spec);
-            GameObject yield = PrefabFactory.Get("MF_CrabToes_Raw");
+            GameObject yield = PrefabFactory.Get(Ids.CrabToesRaw);
             if (original == null || yield == null) return null;
 
             GameObject prefab = Object.Instantiate(original, PrefabFactory.Holder);
@@ -228,7 +228,7 @@ namespace IxleLio
             }
 
             // The model, without its own colliders; the character's capsule does that job.
-            AddVisual(prefab, Ids.Model("Crab_T" + spec.Tier), spec.Width, false);
+            AddVisual(prefab, Ids.Model(Ids.CatchKey("Crab", spec.Tier)), spec.Width, false);
 
             CharacterDrop drop = prefab.GetComponent<CharacterDrop>();
             if (drop == null) drop = prefab.AddComponent<CharacterDrop>();
@@ -345,7 +345,7 @@ namespace IxleLio
             // Each tier's model is a step bigger than the one before.
             float bodyLength = spec.Species == "Crab" ? 0.14f + (spec.Tier - 1) * 0.055f
                                                       : 0.3f + (spec.Tier - 1) * 0.1f;
-            AddVisual(prefab, Ids.Model(spec.Species + "_T" + spec.Tier), bodyLength * spec.Scale, true);
+            AddVisual(prefab, Ids.Model(Ids.CatchKey(spec.Species, spec.Tier)), bodyLength * spec.Scale, true);
 
             Util.SetLayerRecursive(prefab, Util.GearLayer);
 
