@@ -413,9 +413,9 @@ namespace IxleLio
             int dest = _activeSlot < 0 ? 0 : 1 - _activeSlot;
             ClearSlot(dest);
 
-            AnimationClipPlayable player = AnimationClipPlayable.Create(_graph, clip);
-            player.SetApplyFootIK(true);
-            player.SetApplyPlayableIK(false);
+            AnimationClipPlayable playable = AnimationClipPlayable.Create(_graph, clip);
+            playable.SetApplyFootIK(true);
+            playable.SetApplyPlayableIK(false);
 
             float t = Mathf.Max(0f, (float)(Util.Now - start));
             if (!loop && !clip.isLooping)
@@ -423,10 +423,10 @@ namespace IxleLio
                 t = Mathf.Min(t, clip.length);
             }
 
-            player.SetTime(t);
-            _graph.Connect(player, 0, _mixer, dest);
-            _slot[dest] = player;
-            player.SetSpeed(_paused ? 0d : 1d);
+            playable.SetTime(t);
+            _graph.Connect(playable, 0, _mixer, dest);
+            _slot[dest] = playable;
+            playable.SetSpeed(_paused ? 0d : 1d);
 
             bool wasActive = _activeSlot >= 0 && _weight > 0.01f;
             _activeSlot = dest;
@@ -596,16 +596,16 @@ namespace IxleLio
             pole.localRotation = _poleBase;
 
             Vector3 target = default;
-            bool prop = false;
+            bool hooked = false;
             bool busy = false;
             if (_clip == Clips.PullInBuoy)
             {
                 GearBase gear = FindGearBusyForMe();
-                busy = gear != null && gear.TryGetHookTarget(out target, out prop);
+                busy = gear != null && gear.TryGetHookTarget(out target, out hooked);
             }
 
-            // Prop targets skip the rotation.
-            if (busy && !prop && pole.parent)
+            // A hooked buoy follows the tip, so it skips the rotation.
+            if (busy && !hooked && pole.parent)
             {
                 Vector3 dir = _poleModel.TransformDirection(BoatHookModel.HookDir);
                 Vector3 want = target - pole.position;

@@ -246,11 +246,11 @@ namespace IxleLio
                     write -= dt;
                     if (write <= 0f) { write = 0.2f; ClaimOwnership(); zdo.Set(ZEnd, feed); zdo.Set(ZLength, length); }
 
-                    bool long_enough = length >= min;
+                    bool longEnough = length >= min;
                     HaulHud.Prompt(
-                        $"Net paid out: <b>{length:F0} m</b>" + (long_enough ? "" : $" (needs {min:F0} m)") +
+                        $"Net paid out: <b>{length:F0} m</b>" + (longEnough ? "" : $" (needs {min:F0} m)") +
                         "\nSail away from the first buoy to pay the net out.\n" +
-                        Util.KeyHint(KeyAltUse, long_enough ? "Drop the end buoy" : $"Drop the end buoy (from {min:F0} m)") +
+                        Util.KeyHint(KeyAltUse, longEnough ? "Drop the end buoy" : $"Drop the end buoy (from {min:F0} m)") +
                         "\nHold " + Util.KeyHint("$KEY_Block", "Pull the net back in"));
 
                     bool holding = Util.TakeInput(player) && (ZInput.GetButton("Block") || ZInput.GetButton("JoyBlock"));
@@ -259,8 +259,8 @@ namespace IxleLio
 
                     bool altHeld = ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltPlace");
                     bool drop = Util.TakeInput(player) && altHeld && (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse"));
-                    if (drop && !long_enough) HaulHud.Flash($"Not yet - the net needs at least {min:F0} m");
-                    if (length >= max || (drop && long_enough)) { finished = true; zdo.Set(ZLength, length); break; }
+                    if (drop && !longEnough) HaulHud.Flash($"Not yet - the net needs at least {min:F0} m");
+                    if (length >= max || (drop && longEnough)) { finished = true; zdo.Set(ZLength, length); break; }
                     yield return null;
                 }
                 HaulHud.Prompt(null);
@@ -395,8 +395,8 @@ namespace IxleLio
                 }
 
                 // got it: the catch depends on how long the net soaked, how long it was and where it's hauled
-                float soakDays = (float)(Util.Now - zdo.GetLong(ZDeployTime, 0L)) / 60f;
-                List<string> caught = CatchList.RollNet(soakDays, zdo.GetFloat(ZLength, 20f), player.transform.position);
+                float soakMinutes = (float)(Util.Now - zdo.GetLong(ZDeployTime, 0L)) / 60f;
+                List<string> caught = CatchList.RollNet(soakMinutes, zdo.GetFloat(ZLength, 20f), player.transform.position);
 
                 float outro = fa.Play(Clips.NetOutro, false, 0.2f, 1f);
                 yield return new WaitForSeconds(outro * 0.5f);

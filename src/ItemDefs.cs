@@ -92,7 +92,7 @@ namespace IxleLio
                     dishes[species].Item3, dishes[species].Item1, dishes[species].Item2));
             }
 
-            Dictionary<string, string> lineDesc = new Dictionary<string, string>
+            Dictionary<string, string> catchDesc = new Dictionary<string, string>
             {
                 { "Mackerel", "A whole mackerel. Clean it at a preparation table." },
                 { "Haddock", "A whole haddock. Clean it at a preparation table." },
@@ -113,7 +113,7 @@ namespace IxleLio
                         Name = Ids.Catch(species, tier), Template = "FishRaw",
                         Model = Ids.Model(Ids.CatchKey(species, tier)), Icon = Ids.CatchKey(species, tier),
                         DisplayName = sizeWords[tier - 1] + " " + species.ToLowerInvariant(),
-                        Description = lineDesc[species],
+                        Description = catchDesc[species],
                         Stack = 10, Weight = 0.6f + tier * 0.5f,
                         PlaceholderSize = new Vector3(0.12f, 0.1f, 0.25f + tier * 0.1f)
                     });

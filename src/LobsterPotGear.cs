@@ -486,8 +486,8 @@ namespace IxleLio
                 ClearHookTarget();
                 // The throw start comes from the stored wall-clock time, so every client sees the same arc.
                 var throwTime = zdo.GetLong(ZThrowTime, 0) / 1000.0;
-                var buoy = zdo.GetVec3(ZThrowFrom, anchor);
-                if (ThrowArc.Evaluate(buoy, anchor, throwTime, out top))
+                var from = zdo.GetVec3(ZThrowFrom, anchor);
+                if (ThrowArc.Evaluate(from, anchor, throwTime, out top))
                     _buoy.Place(top);
                 else
                     top = _buoy.Float(anchor);
@@ -497,8 +497,8 @@ namespace IxleLio
                 var slot = HaulAnchor(zdo);
                 // The buoy is drawn up to the boat over the first seconds of the pull.
                 var pt = zdo.GetLong(ZPullTime, 0);
-                var l = (float)(Util.Now - pt / 1000.0);
-                var surface = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1f, 5f, l));
+                var pullTime = (float)(Util.Now - pt / 1000.0);
+                var surface = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1f, 5f, pullTime));
                 var bottom = anchor;
                 bottom.y = Water.Level(anchor) - 0.15f;    // just below the surface
                 top = HookedBuoyPosition(Vector3.Lerp(bottom, slot, surface), slot, pt);

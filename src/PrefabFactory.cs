@@ -305,17 +305,17 @@ namespace IxleLio
                     UnityEngine.Object.DestroyImmediate(col);
                 }
             }
-            BoxCollider col2 = prefab.AddComponent<BoxCollider>();
+            BoxCollider collider = prefab.AddComponent<BoxCollider>();
             Bounds bounds;
             if (LocalBounds(prefab.transform, out bounds))
             {
-                col2.center = bounds.center;
-                col2.size = bounds.size;
+                collider.center = bounds.center;
+                collider.size = bounds.size;
             }
             else
             {
-                col2.center = new Vector3(0f, placeholderSize.y * 0.5f, 0f);
-                col2.size = placeholderSize;
+                collider.center = new Vector3(0f, placeholderSize.y * 0.5f, 0f);
+                collider.size = placeholderSize;
             }
             Util.SetLayerRecursive(prefab, Util.GearLayer);
             GameObject box = new GameObject("storage");

@@ -13,7 +13,7 @@ namespace IxleLio
     internal static class Util
     {
         private static int _placeMask;
-        private static int _waterBlockMask;
+        private static int _solidMask;
         private static int _terrainMask;
         private static int _vehicleMask;
 
@@ -119,10 +119,10 @@ namespace IxleLio
         {
             get
             {
-                if (_waterBlockMask == 0)
-                    _waterBlockMask = LayerMask.GetMask("Default", "static_solid", "terrain",
+                if (_solidMask == 0)
+                    _solidMask = LayerMask.GetMask("Default", "static_solid", "terrain",
                                                         "vehicle", "piece");
-                return _waterBlockMask;
+                return _solidMask;
             }
         }
 
@@ -327,10 +327,10 @@ namespace IxleLio
         /// </summary>
         public static float Level(Vector3 p)
         {
-            float lib = Floating.GetLiquidLevel(p, 1f, LiquidType.Water);
-            if (lib < -1000f && ZoneSystem.instance != null)
-                lib = ZoneSystem.instance.m_waterLevel;
-            return lib;
+            float level = Floating.GetLiquidLevel(p, 1f, LiquidType.Water);
+            if (level < -1000f && ZoneSystem.instance != null)
+                level = ZoneSystem.instance.m_waterLevel;
+            return level;
         }
 
         /// <summary>Upward depth below the water surface at <paramref name="p"/>.</summary>

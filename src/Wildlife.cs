@@ -379,7 +379,7 @@ namespace IxleLio
             Object.DontDestroyOnLoad(holder);
             _spawnList = holder.AddComponent<SpawnSystemList>();
 
-            int crabs = 0, seeds = 0;
+            int crabs = 0, creatures = 0;
             if (Plugin.BeachCrabs.Value)
             {
                 foreach (CrabSpec c in Crabs)
@@ -407,11 +407,11 @@ namespace IxleLio
                         continue;
                     }
                     _spawnList.m_spawners.Add(SeabedSpawn(s, prefab));
-                    seeds++;
+                    creatures++;
                 }
             }
 
-            Plugin.Log.LogInfo("Wildlife: spawning " + crabs + " beach crab type(s) and " + seeds +
+            Plugin.Log.LogInfo("Wildlife: spawning " + crabs + " beach crab type(s) and " + creatures +
                                " seabed creature type(s).");
             return _spawnList;
         }
