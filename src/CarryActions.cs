@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace IxleLio
 {
-    // Picking up, carrying and putting back the tub and the net.
+    // Picking up, carrying and putting back the pot, the net and the fish box.
     internal static class CarryActions
     {
         // ---------- top-level actions ----------
@@ -39,7 +39,7 @@ namespace IxleLio
             if (item.m_equipped) player.UnequipItem(item, false);
             player.GetInventory().RemoveOneItem(item);
             gear.SetCarrier(player);
-            player.HideHandItems(false, true); // a tub or a net fills both hands
+            player.HideHandItems(false, true); // a pot, a net or a fish box fills both hands
             ShowCarryHint(gear);
             return true;
         }

@@ -248,8 +248,7 @@ namespace IxleLio
                 return;
             }
 
-            Quaternion q = hand.rotation * HeldRotation;
-            _heldVisual.transform.SetPositionAndRotation(hand.position + hand.rotation * HeldOffset, q);
+            _heldVisual.transform.SetPositionAndRotation(hand.position + hand.rotation * HeldOffset, hand.rotation * HeldRotation);
 
             if (!_heldLogged && IsLocal)
             {

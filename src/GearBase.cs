@@ -95,7 +95,7 @@ namespace IxleLio
                 var c = transform.InverseTransformPoint(wb.center);
                 var e = transform.InverseTransformVector(wb.extents);
                 e = new Vector3(Mathf.Abs(e.x), Mathf.Abs(e.y), Mathf.Abs(e.z));
-                Bounds lb; lb = new Bounds(c, e * 2f);
+                var lb = new Bounds(c, e * 2f);
                 if (!first) { b = lb; first = true; }
                 else b.Encapsulate(lb);
             }

@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace IxleLio
 {
-    // <summary>Two buoys joined by a net the player pays out from a boat. Once the end buoy is dropped the net soaks, and from
-    // the boat it's hauled back in with a boat hook for whatever it caught.</summary>
+    /// <summary>Two buoys joined by a net the player pays out from a boat. Once the end buoy is dropped the net soaks, and from
+    /// the boat it's hauled back in with a boat hook for whatever it caught.</summary>
     public sealed class GillNetGear : GearBase
     {
         private enum State { Idle = 0, Feeding = 1, Deployed = 2, Hauling = 3 }
@@ -162,7 +162,7 @@ namespace IxleLio
             return reason == null;
         }
 
-        // <summary>Throw the first buoy, then pay the net out as the boat moves on.</summary>
+        /// <summary>Throw the first buoy, then pay the net out as the boat moves on.</summary>
         private void TryDeploy(Player player)
         {
             FishingAnimator fa = player.GetComponent<FishingAnimator>();
@@ -304,7 +304,7 @@ namespace IxleLio
         }
 
         // ---- aiming ----------------------------------------------------------------------------------------------------------------
-        // <summary>Where the camera is looking, sunk to the water, clamped to the throw range and checked against the world.</summary>
+        /// <summary>Where the camera is looking, sunk to the water, clamped to the throw range and checked against the world.</summary>
         private static bool ComputeAim(Player player, Ship ship, out Vector3 target, out string why)
         {
             why = null;
@@ -440,8 +440,8 @@ namespace IxleLio
             return _haulShip != null ? _haulShip.transform.TransformPoint(zdo.GetVec3(ZHaulPos, Vector3.zero)) : fallback;
         }
 
-        // <summary>The two buoy positions and which ends are on a boat's rail, from the shared ZDO. While one is hooked it's
-        // pulled over to the boat over ~4 s, and the other end follows as the net is hauled.</summary>
+        /// <summary>The two buoy positions and which ends are on a boat's rail, from the shared ZDO. While one is hooked it's
+        /// pulled over to the boat over ~4 s, and the other end follows as the net is hauled.</summary>
         private void GetEnds(ZDO zdo, State state, out Vector3 a, out Vector3 b, out bool aAtRail, out bool bAtRail)
         {
             a = zdo.GetVec3(ZStart, transform.position);

@@ -165,8 +165,7 @@ internal sealed class BuoyVisual
         _rope.positionCount = 2;
         _rope.startWidth = _rope.endWidth = 0.025f;
         _rope.material = RopeMaterial();
-        var ropeColor = new Color(0.45f, 0.35f, 0.2f);
-        _rope.startColor = _rope.endColor = ropeColor;
+        _rope.startColor = _rope.endColor = new Color(0.45f, 0.35f, 0.2f);
         _rope.enabled = false;
     }
 

@@ -390,7 +390,7 @@ namespace IxleLio
             System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
             foreach (var hit in hits)
             {
-                if (hit.collider.GetComponentInParent<GearBase>() == (GearBase)this) continue;
+                if (hit.collider.GetComponentInParent<GearBase>() == this) continue;
                 if (hit.collider.GetComponentInParent<Player>() != null) continue;
                 fallback = hit.point;
                 fallbackShip = hit.collider.GetComponentInParent<Ship>();
@@ -457,10 +457,9 @@ namespace IxleLio
                 var go = ZNetScene.instance.FindInstance(shipId);
                 _haulShip = go != null ? go.GetComponent<Ship>() : null;
             }
-            var stored = zdo.GetVec3(ZBuoy, transform.position);
             return _haulShip != null
                 ? _haulShip.transform.TransformPoint(zdo.GetVec3(ZHaulPos, Vector3.zero))
-                : stored;
+                : zdo.GetVec3(ZBuoy, transform.position);
         }
 
         protected override bool CollidersWanted() => CurrentState == State.Idle;
