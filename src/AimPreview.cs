@@ -23,7 +23,7 @@ namespace IxleLio
         private LineRenderer _arc, _ring;
         private static Material _material;
 
-        public void Show(Vector3 @from, Vector3 to, bool good)
+        public void Show(Vector3 from, Vector3 to, bool good)
         {
             if (_root == null) Create();
             if (!_root.activeSelf) _root.SetActive(true);
@@ -33,7 +33,7 @@ namespace IxleLio
             for (var i = 0; i < ArcPoints; i++)
             {
                 var t = i / (float)(ArcPoints - 1);
-                _arc.SetPosition(i, Vector3.Lerp(@from, to, t) + Vector3.up * (8f * t * (1f - t)));
+                _arc.SetPosition(i, Vector3.Lerp(from, to, t) + Vector3.up * (8f * t * (1f - t)));
             }
             for (var i = 0; i < RingPoints; i++)
             {

@@ -95,9 +95,9 @@ namespace IxleLio
                 case State.Deployed:
                     float mins = (float)(Util.Now - zdo.GetLong(ZDeployTime, 0L)) / 60f;
                     float len = zdo.GetFloat(ZLength, 0f);
-                    Player dp = Player.m_localPlayer;
+                    Player local = Player.m_localPlayer;
                     sb.Append($"\n<color=#aaaaaa>{len:F0} m of net, soaking for {mins:F0} min</color>");
-                    sb.Append(HookHint(dp, dp != null ? NearestEnd(zdo, dp.transform.position) : transform.position));
+                    sb.Append(HookHint(local, local != null ? NearestEnd(zdo, local.transform.position) : transform.position));
                     break;
                 case State.Feeding when IsMine(Player.m_localPlayer):
                     sb.Append("\n<color=#aaaaaa>Paying out - sail away from the first buoy</color>");
