@@ -374,6 +374,17 @@ namespace IxleLio
                 }
             }
 
+            // A clip that isn't authored as looping holds its last frame; a repeat starts it over.
+            if (_loop && _activeSlot >= 0 && _slot[_activeSlot].IsValid())
+            {
+                AnimationClip clip = _slot[_activeSlot].GetAnimationClip();
+                double time = _slot[_activeSlot].GetTime();
+                if (!clip.isLooping && clip.length > 0f && time >= clip.length)
+                {
+                    _slot[_activeSlot].SetTime(time % clip.length);
+                }
+            }
+
             if (_weight <= 0f && _weightTarget <= 0f)
             {
                 _idleTime += dt;

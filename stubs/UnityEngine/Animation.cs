@@ -79,6 +79,8 @@ namespace UnityEngine.Animations
         public void Destroy() { if (_node != null) _node.Valid = false; }
         public void SetApplyFootIK(bool on) { }
         public void SetApplyPlayableIK(bool on) { }
+        public AnimationClip GetAnimationClip() => _node.Clip;
+        public double GetTime() => _node.Time;
         public void SetTime(double t) => _node.Time = t;
         public void SetSpeed(double s) => _node.Speed = s;
     }

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using IxleLio;
 using UnityEngine;
+using UnityEngine.Animations;
 using Xunit;
 
 namespace CoastalFishing.Tests
@@ -43,6 +45,28 @@ namespace CoastalFishing.Tests
             mine.SetHeldItem(null);
             Run(0.1f);
             Assert.Null(copy.transform.Find("mf_held_V_Fish3"));
+        }
+
+        [Fact]
+        public void ARepeatedClipNotAuthoredAsLoopingStartsOverAtItsEnd()
+        {
+            var clips = (Dictionary<string, AnimationClip>)AccessTools.Field(typeof(ModAssets), "ClipsByName").GetValue(null);
+            clips[Clips.PotLoop] = new AnimationClip { name = Clips.PotLoop, length = 1f, humanMotion = true };
+            try
+            {
+                var fa = Game.SpawnPlayer(new Vector3(-20f, 34f, 0f)).GetComponent<FishingAnimator>();
+                Run(0.1f);
+                AnimationClipPlayable Playing() => ((AnimationClipPlayable[])AccessTools.Field(typeof(FishingAnimator), "_slot").GetValue(fa))
+                    [(int)AccessTools.Field(typeof(FishingAnimator), "_activeSlot").GetValue(fa)];
+                foreach (var (repeat, time) in new[] { (true, 0.25), (false, 1.25) })
+                {
+                    fa.Play(Clips.PotLoop, repeat);
+                    Playing().SetTime(1.25); // as the graph has played it for 1.25 s
+                    Run(0.03f);
+                    Assert.Equal(time, Playing().GetTime(), 3);
+                }
+            }
+            finally { clips.Remove(Clips.PotLoop); }
         }
     }
 }
